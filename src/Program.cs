@@ -253,9 +253,9 @@ namespace AutoAPRS
                 }
             }
 
-            // Accepts 4 or 5 digits before the point, e.g. 1214.38N; longitude below needs exactly
-            // 5, e.g. 08600.08W.
-            if (!System.Text.RegularExpressions.Regex.IsMatch(config["latitude"], @"^\d{4,5}\.\d{2}[NS]$"))
+            // Latitude is DDMM.hh, exactly 4 digits before the point, e.g. 1214.38N; longitude below
+            // is DDDMM.hh, exactly 5, e.g. 08600.08W.
+            if (!System.Text.RegularExpressions.Regex.IsMatch(config["latitude"], @"^\d{4}\.\d{2}[NS]$"))
             {
                 Console.WriteLine("[ERROR] Invalid latitude format. Example: 1214.38N");
                 Console.WriteLine("Press any key to exit the program");
