@@ -55,7 +55,9 @@ namespace AutoAPRS.Tests
                     System.Threading.Thread.Sleep(100);
                 }
                 process.Kill();
+                process.WaitForExit();
                 reading.Wait();
+                Directory.Delete(folder, true);
                 return output.ToString();
             }
         }
