@@ -67,7 +67,7 @@ namespace AutoAPRS
             
 
             Console.WriteLine($"\r[>] Beaconing System Started - Sending messages to the APRS network");
-			Console.WriteLine($"[*] System Running Since: [{DateTime.Now:dddd-MMMM-yyyy hh:mm}]");
+			Console.WriteLine($"[*] System Running Since: [{DateTime.Now:dd-MMMM-yyyy hh:mm}]");
             System.Threading.Thread.Sleep(2000);
 
             // Saved once so each cycle's report overwrites the same block of screen lines instead
@@ -213,7 +213,7 @@ namespace AutoAPRS
                 if (string.IsNullOrWhiteSpace(trimmed) || trimmed.StartsWith("#"))
                     continue;
 
-                string[] parts = trimmed.Split(new[] { '=', '\u0002' });
+                string[] parts = trimmed.Split(new[] { '=', '\u0002' }, 2);
                 if (parts.Length != 2)
                 {
                     Console.WriteLine($"[WARNING] Invalid config line: {line}");
