@@ -12,7 +12,7 @@ namespace AutoAPRS
 
         private static Dictionary<string, string> config = new Dictionary<string, string>();
         private static long beaconcounter = 0;	
-		private static long beaconerros = 0;
+		private static long beaconerrors = 0;
 		private static bool packetstatus = true;
 
 		private static string banner1 = " █████╗ ██╗   ██╗████████╗ ██████╗  █████╗ ██████╗ ██████╗ ███████╗";
@@ -109,10 +109,10 @@ namespace AutoAPRS
                 catch (Exception)
                 {
                     packetstatus = false;
-                    beaconerros++;
+                    beaconerrors++;
                 }
 
-                Console.WriteLine("\n\n[>] Beacon Sent: " + beaconcounter + " | Beacon Errors: " + beaconerros);
+                Console.WriteLine("\n\n[>] Beacon Sent: " + beaconcounter + " | Beacon Errors: " + beaconerrors);
                 Console.WriteLine("[>] " + loginPacket);
                 Console.WriteLine("[>] " + statusPacket);
                 Console.WriteLine("[>] " + positionPacket);
