@@ -213,7 +213,7 @@ namespace AutoAPRS
                 if (string.IsNullOrWhiteSpace(trimmed) || trimmed.StartsWith("#"))
                     continue;
 
-                string[] parts = trimmed.Split(new[] { '=', '\u0002' }, 2);
+                string[] parts = trimmed.Split('=', 2);
                 if (parts.Length != 2)
                 {
                     Console.WriteLine($"[WARNING] Invalid config line: {line}");
